@@ -1,0 +1,137 @@
+/*
+ * CPLLCWSServer against a real WebSocket client over a loopback TCP transport, and PCQueue.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using SOLNOTEC.Support;
+using Xunit;
+
+namespace Tests
+{
+    public class SupportTests : IDisposable
+    {
+        readonly CPLLCWSServer server = new CPLLCWSServer();
+        readonly BlockingCollection<string> events = new BlockingCollection<string>();
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly ClientWebSocket client = new ClientWebSocket();
+
+        public SupportTests()
+        {
+            server.onOpened = (id, path, protocol) => events.Add("opened " + id + " " + path);
+            server.onMessage = (id, text) => events.Add("message " + text);
+            server.onBytes = (id, bytes) => events.Add("bytes " + BitConverter.ToString(bytes));
+            server.onClosed = (id, why) => events.Add("closed " + id);
+            listener.Start();
+            Task.Run(() => transport(listener.AcceptTcpClient()));
+        }
+
+        public void Dispose()
+        {
+            client.Dispose();
+            server.Dispose();
+            listener.Stop();
+        }
+
+        /// <summary>
+        /// Feeds the socket's bytes into the server, as a driver's TCP transport does.
+        /// </summary>
+        void transport(TcpClient socket)
+        {
+            NetworkStream stream = socket.GetStream();
+            server.accepted("c1", bytes => { stream.Write(bytes, 0, bytes.Length); return true; }, () => socket.Close());
+            byte[] buffer = new byte[4096];
+            int read;
+            try
+            {
+                while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    server.received("c1", buffer[..read]);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            server.closed("c1");
+        }
+
+        string next()
+        {
+            string item;
+            Assert.True(events.TryTake(out item, 5000), "an event arrives");
+            return item;
+        }
+
+        async Task open()
+        {
+            await client.ConnectAsync(new Uri("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/chat"), CancellationToken.None);
+            Assert.Equal("opened c1 /chat", next());
+        }
+
+        [Fact]
+        public async Task TextAndBytesGoBothWaysAndAClientCloseIsReportedOnce()
+        {
+            await open();
+
+            await client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None);
+            Assert.Equal("message hello", next());
+            await client.SendAsync(new byte[] { 1, 2, 3 }, WebSocketMessageType.Binary, true, CancellationToken.None);
+            Assert.Equal("bytes 01-02-03", next());
+
+            Assert.True(server.Send("c1", "world"));
+            byte[] buffer = new byte[64];
+            WebSocketReceiveResult result = await client.ReceiveAsync(buffer, CancellationToken.None);
+            Assert.Equal("world", Encoding.UTF8.GetString(buffer, 0, result.Count));
+
+            await client.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
+            Assert.Equal("closed c1", next());
+            Assert.False(events.TryTake(out _, 500));
+            Assert.Empty(server.connections);
+        }
+
+        [Fact]
+        public async Task AServerCloseReachesTheClientAndIsReportedOnce()
+        {
+            await open();
+
+            server.Close("c1");
+
+            Assert.Equal("closed c1", next());
+            WebSocketReceiveResult result = await client.ReceiveAsync(new byte[16], CancellationToken.None);
+            Assert.Equal(WebSocketMessageType.Close, result.MessageType);
+            Assert.Equal(WebSocketCloseStatus.NormalClosure, result.CloseStatus);
+            Assert.False(events.TryTake(out _, 500));
+            Assert.False(server.Send("c1", "late"));
+        }
+    }
+
+    public class PCQueueTests
+    {
+        [Fact]
+        public void ItemsArriveInOrderOnTheWorkerAndStopDrainsTheRest()
+        {
+            List<int> seen = new List<int>();
+            HashSet<int> threads = new HashSet<int>();
+            ManualResetEventSlim gate = new ManualResetEventSlim(false);
+            using (PCQueue<int> queue = new PCQueue<int>("test"))
+            {
+                queue.onDequeued = item => { gate.Wait(); seen.Add(item); threads.Add(Environment.CurrentManagedThreadId); };
+                for (int n = 1; n <= 5; n++) queue.Enqueue(n);
+
+                gate.Set();
+                queue.Stop();
+
+                Assert.False(queue.TryEnqueue(6));
+            }
+
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, seen);
+            Assert.DoesNotContain(Environment.CurrentManagedThreadId, threads);
+        }
+    }
+}
