@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using RainBirdController;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.Devices;
@@ -49,8 +48,7 @@ namespace Tests
             Assert.Equal(Enumerable.Range(1, 6).Select(n => "Zone " + n), added);
             Assert.True(rainBird.isLinked && rainBird.isOnline);
             int reads = controller.Received.Count(c => c == "07");
-            Thread.Sleep(2500);
-            Assert.True(controller.Received.Count(c => c == "07") > reads, "polling reads the status again");
+            Host.WaitFor(() => controller.Received.Count(c => c == "07") > reads);
         }
 
         [Fact]

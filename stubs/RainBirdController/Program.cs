@@ -1,6 +1,7 @@
 /*
  * Starts the Rain Bird controller stand-in: dotnet run --project stubs/RainBirdController -- PORT PASSWORD ZONES
- * and prints each command it receives until standard input closes or reads "quit".
+ * and prints each command it receives until standard input closes or reads "quit". "start ZONE
+ * MINUTES" and "stop" work the zones as the controller's own schedule would.
  */
 using System;
 
@@ -17,10 +18,14 @@ namespace RainBirdController
             {
                 controller.onCommand = exchange => Console.WriteLine("controller: " + exchange + " (running zone " + controller.RunningZone + ", rain delay " + controller.RainDelayDays + ")");
                 controller.Start();
-                Console.WriteLine("controller stand-in on 127.0.0.1:" + controller.Port + " with " + controller.Zones + " zones; type quit to stop");
+                Console.WriteLine("controller stand-in on 127.0.0.1:" + controller.Port + " with " + controller.Zones + " zones; start ZONE MINUTES | stop | quit");
                 string line;
                 while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
                 {
+                    string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (words.Length == 3 && words[0] == "start") controller.startZone(int.Parse(words[1]), int.Parse(words[2]));
+                    else if (words.Length == 1 && words[0] == "stop") controller.stopAll();
+                    Console.WriteLine("controller: running zone " + controller.RunningZone);
                 }
             }
             return 0;

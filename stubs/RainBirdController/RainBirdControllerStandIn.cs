@@ -27,7 +27,7 @@ namespace RainBirdController
         public int ModelId { get; set; } = 0x0003;
         public string Serial { get; } = Convert.ToHexString(BitConverter.GetBytes(DateTime.UtcNow.Ticks ^ Environment.ProcessId));
         public int[] Firmware { get; set; } = { 1, 2, 16 };
-        public int RainDelayDays { get; private set; }
+        public int RainDelayDays { get; set; }
         public bool RainSensorWet { get; set; }
         public int LastProgram { get; private set; } = -1;
         public Action<string> onCommand;

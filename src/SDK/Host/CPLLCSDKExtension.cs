@@ -361,7 +361,7 @@ namespace SOLNOTEC.SDK.Host
             onConsole?.Invoke("apply configuration done");
             return handleApplyConfigurationItemsReturn();
         }
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        public override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("establish config");
             // fillIn runs on the definition items before the controller is built from nd.Args, and
