@@ -36,14 +36,17 @@ namespace SOLNOTEC.SDK.Device
             return owner.Entity;
         }
 
-        protected SOLNOTECBaseDevice getDevice()
+        /// <summary>
+        /// The device as a list-buttons device, or null when it is not one.
+        /// </summary>
+        protected SOLNOTECListButtonsDevice _device()
         {
-            return device;
+            return device as SOLNOTECListButtonsDevice;
         }
 
         protected virtual CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            return new CPLLCSDKExtensionUIButtonList(getEmbedded(), owner.Settings?.coverType, number, item, number);
+            return new CPLLCSDKExtensionUIButtonList(getEmbedded(), _device()?.coverType ?? owner.Settings?.coverType, number, item, number);
         }
     }
 }
