@@ -111,6 +111,33 @@ namespace Tests
         }
     }
 
+    public class PollingTests
+    {
+        [Fact]
+        public void ReleaseStopsOnlyThePollersOfThatScope()
+        {
+            object mine = new object();
+            int minePolls = 0;
+            int otherPolls = 0;
+            SOLNOTECPolling.ambient = mine;
+            SOLNOTECPolling first = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref minePolls) };
+            SOLNOTECPolling.ambient = null;
+            using (SOLNOTECPolling other = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref otherPolls) })
+            {
+                first.Start(1);
+                other.Start(1);
+                Host.WaitFor(() => Volatile.Read(ref minePolls) > 0 && Volatile.Read(ref otherPolls) > 0);
+
+                SOLNOTECPolling.release(mine);
+                int polled = Volatile.Read(ref minePolls);
+                int before = Volatile.Read(ref otherPolls);
+                Host.WaitFor(() => Volatile.Read(ref otherPolls) > before + 1);
+
+                Assert.Equal(polled, Volatile.Read(ref minePolls));
+            }
+        }
+    }
+
     public class PCQueueTests
     {
         [Fact]

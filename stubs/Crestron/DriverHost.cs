@@ -131,11 +131,6 @@ namespace Crestron.DeviceDrivers.EntityModel
             get { lock (sync) return new SortedDictionary<string, DriverEntityValue>(states); }
         }
 
-        public List<string> Commands
-        {
-            get { lock (sync) return new List<string>(commands.Keys); }
-        }
-
         public virtual void Dispose()
         {
             lock (sync)
