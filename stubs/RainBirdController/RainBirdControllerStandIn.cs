@@ -24,9 +24,9 @@ namespace RainBirdController
 
         public int Port { get; private set; }
         public int Zones { get; set; }
-        public int ModelId { get; set; } = 0x0003;
+        public int ModelId { get; } = 0x0003;
         public string Serial { get; } = Convert.ToHexString(BitConverter.GetBytes(DateTime.UtcNow.Ticks ^ Environment.ProcessId));
-        public int[] Firmware { get; set; } = { 1, 2, 16 };
+        public int[] Firmware { get; } = { 1, 2, 16 };
         public int RainDelayDays { get; set; }
         public bool RainSensorWet { get; set; }
         public int LastProgram { get; private set; } = -1;
