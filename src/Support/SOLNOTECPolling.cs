@@ -2,7 +2,8 @@
  * Calls onTimedout every period from Start. Each Failed lengthens the wait, doubling it from one
  * period up to backoffMaximum seconds, and Succeeded brings it back to the period. Every poller
  * belongs to a scope, by default the thread's ambient value when it was made, and release(scope)
- * disposes every poller of that scope.
+ * disposes every poller of that scope. A call that comes while the last one still runs is skipped,
+ * so a slow controller holds one thread-pool thread, not one more every period.
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +25,7 @@ namespace SOLNOTEC.Support {
 		Timer _timer;
 		int _period;
 		int _failures;
+		int _running;
 		bool _disposed;
 
 		public SOLNOTECPolling() {
@@ -61,11 +63,15 @@ namespace SOLNOTEC.Support {
 		}
 
 		void fire(object state) {
+			if (Interlocked.Exchange(ref _running, 1) == 1) return;
 			try {
 				onTimedout?.Invoke();
 			}
 			catch (Exception ex) {
 				onException?.Invoke("polling", ex);
+			}
+			finally {
+				Interlocked.Exchange(ref _running, 0);
 			}
 		}
 
