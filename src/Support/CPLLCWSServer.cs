@@ -139,6 +139,8 @@ namespace SOLNOTEC.Support {
 				// invoked.
 				clients.TryGetValue(id, out replaced);
 				clients[id] = conn;
+				// The replaced socket's loss is still to be reported under this ID.
+				if (replaced != null) conn.staleLosses = replaced.staleLosses + 1;
 
 				// Created once, by the first connection accepted while SilentSeconds is positive,
 				// with the same Max(5, SilentSeconds / 3) figure that _silenceCheck uses as the
@@ -198,6 +200,8 @@ namespace SOLNOTEC.Support {
 			lock (_sync) {
 				// Unknown IDs are ignored, so a second report of the same loss does nothing.
 				if (!clients.TryGetValue(id, out conn)) return;
+				// The loss of a socket that a reconnect replaced leaves the reconnect registered.
+				if (conn.staleLosses > 0) { conn.staleLosses--; return; }
 				clients.Remove(id);
 			}
 			// drop is not called, because the transport has already reported that the socket is
@@ -719,6 +723,8 @@ namespace SOLNOTEC.Support {
 			public volatile bool open;
 			public volatile bool isDead;
 			public int closeHandled;
+			/// <summary>Losses of replaced sockets that closed still has to ignore; guarded by _sync.</summary>
+			public int staleLosses;
 			public readonly object read = new object();
 			public readonly object write = new object();
 			public MemoryStream raw = new MemoryStream();
