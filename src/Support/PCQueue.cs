@@ -2,8 +2,8 @@
  * Runs one background thread that takes items from a bounded BlockingCollection and hands each to
  * onDequeued in order. Enqueue blocks while the queue holds max items, while TryEnqueue returns
  * false instead. Stop completes adding, so the worker drains what is left and exits; Dispose stops
- * and then disposes the collection. Callback exceptions go to onException and do not end the
- * thread.
+ * and disposes the collection once the worker has drained it. Callback exceptions go to onException
+ * and do not end the thread.
  */
 using System;
 using System.Collections.Concurrent;
@@ -20,6 +20,11 @@ namespace SOLNOTEC.Support {
 		/// creator's value of SOLNOTECPolling.ambient.
 		/// </summary>
 		readonly object _ambient = SOLNOTECPolling.ambient;
+		/// <summary>
+		/// Dispose sets bit 1 and the worker's exit bit 2; whichever comes second disposes the
+		/// collection, so a worker still draining it is not cut off.
+		/// </summary>
+		int _ended;
 		public Action<T> onDequeued = null;
 		public Action<string> onConsole = null;
 		public Action<string, Exception> onException = null;
@@ -109,13 +114,14 @@ namespace SOLNOTEC.Support {
 			catch (Exception ex) {
 				onException?.Invoke("+++ Error " + _name + " in `Queue` thread", ex);
 			}
+			if ((Interlocked.Or(ref _ended, 2) & 1) != 0) _cache.Dispose();
 			onConsole?.Invoke("+++ Error " + _name + " closing `Queue` thread");
 		}
 
 		public void Dispose() {
 			try {
 				Stop(true);
-				_cache.Dispose();
+				if ((Interlocked.Or(ref _ended, 1) & 2) != 0) _cache.Dispose();
 			}
 			catch (Exception) { }
 		}
