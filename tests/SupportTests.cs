@@ -21,6 +21,7 @@ namespace Tests
         readonly BlockingCollection<string> events = new BlockingCollection<string>();
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly ClientWebSocket client = new ClientWebSocket();
+        readonly SemaphoreSlim lost = new SemaphoreSlim(0);
 
         public SupportTests()
         {
@@ -59,6 +60,7 @@ namespace Tests
             {
             }
             server.closed("c1");
+            lost.Release();
         }
 
         string next()
@@ -108,6 +110,28 @@ namespace Tests
             Assert.Equal(WebSocketCloseStatus.NormalClosure, result.CloseStatus);
             Assert.False(events.TryTake(out _, 500));
             Assert.False(server.Send("c1", "late"));
+        }
+
+        [Fact]
+        public async Task TheLateLossOfAReplacedSocketLeavesTheReconnectUnderItsIdOpen()
+        {
+            await open();
+            _ = Task.Run(() => transport(listener.AcceptTcpClient()));
+            using (ClientWebSocket again = new ClientWebSocket())
+            {
+                await again.ConnectAsync(new Uri("ws://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/chat"), CancellationToken.None);
+                Assert.Equal("closed c1", next());
+                Assert.Equal("opened c1 /chat", next());
+
+                client.Abort();
+                Assert.True(lost.Wait(5000), "the old socket's loss is reported");
+
+                Assert.False(events.TryTake(out _, 200));
+                Assert.True(server.Send("c1", "still here"));
+                byte[] buffer = new byte[64];
+                WebSocketReceiveResult result = await again.ReceiveAsync(buffer, CancellationToken.None);
+                Assert.Equal("still here", Encoding.UTF8.GetString(buffer, 0, result.Count));
+            }
         }
     }
 
@@ -159,6 +183,23 @@ namespace Tests
 
             Assert.Equal(new[] { 1, 2, 3, 4, 5 }, seen);
             Assert.DoesNotContain(Environment.CurrentManagedThreadId, threads);
+        }
+
+        [Fact]
+        public void DisposeWhileTheWorkerIsBusyStillDrainsTheRest()
+        {
+            ConcurrentQueue<int> seen = new ConcurrentQueue<int>();
+            ManualResetEventSlim gate = new ManualResetEventSlim(false);
+            PCQueue<int> queue = new PCQueue<int>("test");
+            queue.onDequeued = item => { gate.Wait(); seen.Enqueue(item); };
+            for (int n = 1; n <= 3; n++) queue.Enqueue(n);
+
+            queue.Stop(false);
+            queue.Dispose();
+            gate.Set();
+
+            Host.WaitFor(() => seen.Count == 3);
+            Assert.Equal(new[] { 1, 2, 3 }, seen);
         }
     }
 }
