@@ -104,6 +104,8 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("applyState - zone " + Number + " active=" + active + " seconds=" + seconds);
 
+            bool changed;
+
             lock (timerLock)
             {
                 if (!active || seconds >= 0)
@@ -117,25 +119,36 @@ namespace SOLNOTEC.Devices
 
                 if (active && seconds > 0)
                 {
-                    stateTimer = new SOLNOTECTimer(onStateTimeout, seconds + cGraceSeconds, false, false);
+                    SOLNOTECTimer timer = null;
+                    timer = stateTimer = new SOLNOTECTimer(() => onStateTimeout(timer), seconds + cGraceSeconds, false, false);
                 }
+
+                changed = isOn != active;
+
+                isOn = active;
             }
-
-            bool changed = isOn != active;
-
-            isOn = active;
 
             return changed;
         }
 
-        void onStateTimeout()
+        void onStateTimeout(SOLNOTECTimer fired)
         {
             // Reports through the controller only when the zone was still on.
             onConsole?.Invoke("onStateTimeout - zone " + Number);
 
             try
             {
-                if (applyState(false, 0))
+                bool changed;
+
+                lock (timerLock)
+                {
+                    // Does nothing once a later applyState or releaseTimer has replaced or cleared this timer.
+                    if (fired != stateTimer) return;
+
+                    changed = applyState(false, 0);
+                }
+
+                if (changed)
                 {
                     Controller.onUpdate_(this);
                 }
