@@ -1,11 +1,10 @@
 /*
- * Holds the fixed strings that drivers share: the maker and version shown for a device, the
+ * Holds the fixed strings that drivers share: the maker shown for a device, the
  * separator between joined values, HTTP content types, and the markers a reply is tested for.
  */
 namespace SOLNOTEC.BaseClass {
 	public static class SOLNOTECStrings {
 		public const string Manufacturer = "Rain Bird";
-		public const string Version = "SOLNOTEC 1.0";
 		public const string ValueSeparator = " | ";
 		public const string TextPlainContentType = "text/plain";
 		public const string JsonContentType = "application/json";

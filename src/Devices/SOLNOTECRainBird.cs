@@ -395,7 +395,7 @@ namespace SOLNOTEC.Devices
             ModelId = parseHex(reply, 2, 4);
             Model = modelName(ModelId);
             ProtocolVersion = parseHex(reply, 6, 2) + "." + parseHex(reply, 8, 2);
-            Name = SOLNOTECStrings.Version + SOLNOTECStrings.ValueSeparator + Model;
+            Name = SOLNOTECStrings.Manufacturer + SOLNOTECStrings.ValueSeparator + Model;
 
             string serial = postCommand("020b", "8b");
 
