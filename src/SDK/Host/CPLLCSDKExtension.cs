@@ -157,7 +157,10 @@ namespace SOLNOTEC.SDK.Host
             {
                 lock (_lock)
                 {
-                    _linkingThread = null;
+                    if (_linkingThread == Thread.CurrentThread)
+                    {
+                        _linkingThread = null;
+                    }
                 }
             }
         }
@@ -257,7 +260,7 @@ namespace SOLNOTEC.SDK.Host
         }
         /// <summary>
         /// Called through runQueued for each dequeued item; items for an outdated key, or any item
-        /// after Dispose, are skipped. Unlike linkIfCurrent, the finally clears _linkingThread only
+        /// after Dispose, are skipped. As in linkIfCurrent, the finally clears _linkingThread only
         /// if it still names this thread.
         /// </summary>
         private void runLink(string key, Action link)
