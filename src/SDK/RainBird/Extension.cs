@@ -50,7 +50,7 @@ namespace SOLNOTEC.SDK.RainBird
                 _rainBird.onStatus = this.onStatusChanged;
                 // The 32 slots map zone numbers 1 to 32 onto indexes 0 to 31; updateZones and
                 // onDeviceChanged use the same limit.
-                _relays = new CPLLCSDKDeviceListRelays(this, Device, "switch", 32, null);
+                _relays = new CPLLCSDKDeviceListRelays(this, Device, "switch", SOLNOTECRainBird.cMaxZones, null);
                 _relays.onConsole = this.toConsole;
                 _relays.onException = this.onException;
                 _relays.addAttributes = this.addRelayAttributes;
@@ -256,7 +256,7 @@ namespace SOLNOTEC.SDK.RainBird
         {
             onConsole?.Invoke($"{nameof(Extension)}: {nameof(updateZones)}");
             Dictionary<int, RainBirdZone> zones = _rainBird.Zones;
-            for (int index = 0; index < 32; ++index)
+            for (int index = 0; index < SOLNOTECRainBird.cMaxZones; ++index)
             {
                 RainBirdZone zone;
                 zones.TryGetValue(index + 1, out zone);
@@ -270,7 +270,7 @@ namespace SOLNOTEC.SDK.RainBird
             RainBirdZone zone = d as RainBirdZone;
             // Objects that are not zones, or whose number falls outside 1 to 32, are ignored. When
             // setDeviceName returns true, names and the definition are refreshed as well.
-            if (zone == null || zone.Number < 1 || zone.Number > 32) return;
+            if (zone == null || zone.Number < 1 || zone.Number > SOLNOTECRainBird.cMaxZones) return;
             _relays.setRelay(zone.Number - 1, zone);
             if (_relays.setDeviceName(zone.Number - 1, zone.Name))
             {
