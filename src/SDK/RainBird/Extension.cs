@@ -110,7 +110,7 @@ namespace SOLNOTEC.SDK.RainBird
         }
         private static CPLLCSDKDeviceSettings createSettings()
         {
-            return new CPLLCSDKDeviceSettings { isExtension = true, licenseKey = "", isDevice = true, hasActions = true, hasEvents = true, ui = "relays", coverType = "switch", uiTitle = "Device", iconClose = "water", promptScreen = true, promptPin = true, promptTileOnly = true, promptClick = false, promptFields = false, promptAuto = false, promptFeedback = false, promptPolling = false, promptIcons = false, defClick = false, defFeedback = false, defHome = false, defRoom = true, defTileOnly = false, isTcp = true, defHost = "", defPort = 80, hasPassword = true, defPassword = "" };
+            return new CPLLCSDKDeviceSettings { isExtension = true, licenseKey = "", isDevice = true, hasActions = true, hasEvents = true, ui = "relays", coverType = "switch", uiTitle = "Device", iconClose = "water", promptScreen = true, promptPin = true, promptTileOnly = true, promptClick = false, promptFields = false, promptAuto = false, promptFeedback = false, promptPolling = false, promptIcons = false, defClick = false, defFeedback = false, defHome = false, defRoom = true, defTileOnly = false, isTcp = true, defHost = "", defPort = SOLNOTECRainBird.cPort, hasPassword = true, defPassword = "" };
         }
 
         private void addRelayAttributes()
@@ -164,7 +164,7 @@ namespace SOLNOTEC.SDK.RainBird
             int port = (int)nd.getLong("Port");
             string password = nd.getString("Password") ?? string.Empty;
             int polling = nd.getPollingSeconds(null);
-            if (port <= 0) port = 80;
+            if (port <= 0) port = SOLNOTECRainBird.cPort;
             string linking = string.Format("{0}:{1}:{2}:{3}", ip, port, fingerprint(password), polling);
             if (linking == linkedKey && !_invalidLogin && _rainBird.isLinked) return;
             // A host name that Uri.CheckHostName cannot classify stops any pending retry and is
@@ -305,7 +305,7 @@ namespace SOLNOTEC.SDK.RainBird
             if (!_rainBird.Zones.TryGetValue(number + 1, out zone)) return;
             // Minutes are capped at 255 before the int cast, and a non-positive value becomes 10;
             // 300 gives 255 and 0 gives 10.
-            zone.Minutes = minutes > 0 ? (int)Math.Min(minutes, 255) : 10;
+            zone.Minutes = minutes > 0 ? (int)Math.Min(minutes, SOLNOTECRainBird.cMaxMinutes) : 10;
         }
         public override void onInitialize()
         {
